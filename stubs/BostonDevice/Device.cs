@@ -149,9 +149,9 @@ namespace BostonDevice
                     Console.WriteLine("{0} bytes written to flash at 0x{1:X6}", msg.Length - 5, address);
                     break;
                 case 0x52: // reset
-                    ushort crc = 0;
-                    for (int i = BostonProtocol.FLASHSTART; i < BostonProtocol.FLASHSIZE - 768; i++)
-                        crc = BostonProtocol.CRC16(crc, this.Flash[i]);
+                    byte[] image = (byte[])this.Flash.Clone();
+                    BostonProtocol.CalcolaCRCApplicazione(image);
+                    ushort crc = (ushort)(image[BostonProtocol.FLASHSIZE - 2] | image[BostonProtocol.FLASHSIZE - 1] << 8);
                     ushort stored = (ushort)(this.Flash[BostonProtocol.FLASHSIZE - 2] | this.Flash[BostonProtocol.FLASHSIZE - 1] << 8);
                     if (crc == stored)
                         this.Mode = Application;

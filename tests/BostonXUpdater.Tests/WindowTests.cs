@@ -80,6 +80,11 @@ namespace BostonXUpdater.Tests
                 Assert.Equal(new[] { message }, Ui.Click(form, "BtnLoadFile", Ui.HexFile(":020000040001F9", line, ":00000001FF")));
                 Assert.Equal("old.hex", form.LblNomeFile.Text);
             }
+        }
+
+        [Fact]
+        public void LoadFileRefusesAMissingFile()
+        {
             Assert.Equal(new[] { "File '/none.hex' not found" }, Ui.Run(() => Assert.Equal(0, BostonProtocol.ReadHexFile("/none.hex"))));
         }
 
