@@ -87,17 +87,14 @@ namespace OBDAVIO
 
 			while (!done) 
 			{
-				línea = file.ReadLine();
-                // A line of length zero throws here, and so does a null line at end of stream when
-                // no end record was seen, so input must end with a type 01 record or a data record
-                // with zero length.
-                while (línea[línea.Length-1] == '\n' || línea[línea.Length-1] == '\r')
+				// The end of the stream before an end record reads as an empty line, which the
+				// format check below refuses.
+				línea = file.ReadLine() ?? "";
+                while (línea.Length > 0 && (línea[línea.Length-1] == '\n' || línea[línea.Length-1] == '\r'))
                     línea = línea.Substring(0, línea.Length - 1);
 				LinesCount ++;
 
-                // Index 0 is read before the length test, so an empty line throws here rather than
-                // reaching the message box.
-                if (línea[0] != ':' || línea.Length < 11) {
+                if (línea.Length < 11 || línea[0] != ':') {
 					MessageBox.Show("Bad file format !", "CRITICAL", 
 						System.Windows.Forms.MessageBoxButtons.OK, 
 						System.Windows.Forms.MessageBoxIcon.Error); 

@@ -176,7 +176,7 @@ namespace ST200Updater
             // reply waits one second; any other value retries at once.
             for (index1 = 0; index1 < 5; ++index1)
             {
-                this.StatoLabel.Text = "Asking run mode...";
+                this.Invoke((MethodInvoker)(() => this.StatoLabel.Text = "Asking run mode..."));
                 int num = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
                 if (num >= 0)
                 {
@@ -198,7 +198,7 @@ namespace ST200Updater
             else
             {
                 backgroundWorker.ReportProgress(0);
-                this.StatoLabel.Text = "Flash downloading...";
+                this.Invoke((MethodInvoker)(() => this.StatoLabel.Text = "Flash downloading..."));
                 // The image is written from 65536 up to 2097152 in 4096-byte blocks, grouped into
                 // 32768-byte flash pages, so nothing below 65536 is ever sent. The Maximum set
                 // before the worker starts must stay equal to the loop end, because progress is
@@ -352,6 +352,7 @@ namespace ST200Updater
             else if (num1 != 65)
             {
                 int num2 = (int)MessageBox.Show("Function available only in application mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                this.ComPort.Close();
             }
             else
             {
@@ -378,6 +379,7 @@ namespace ST200Updater
                 }
                 graphics.DrawImage((Image)image, 0, 0);
                 Clipboard.SetImage((Image)image);
+                graphics.Dispose();
                 this.ComPort.Close();
                 System.Diagnostics.Debug.Print(stopwatch.ElapsedMilliseconds.ToString());
             }
@@ -394,7 +396,8 @@ namespace ST200Updater
                 num = (int)MessageBox.Show("Failed to set actual time!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
                 num = (int)MessageBox.Show("Actual time successfully set!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-            BostonXUpdater.Properties.Settings.Default.Modello = this.TxtModello.Text;
+            if (this.TxtModello.Visible)
+                BostonXUpdater.Properties.Settings.Default.Modello = this.TxtModello.Text;
             BostonXUpdater.Properties.Settings.Default.Save();
         }
 

@@ -72,6 +72,7 @@ namespace BostonXUpdater.Tests
         [InlineData("10000000000102030405060708090A0B0C0D0E0F78", "Bad file format !")]
         [InlineData(":10000000000102030405060708090A0B0C0D0E0F77", "Bad checksum at line 2")]
         [InlineData(":00000006FA", "Unrecognized record type !!!")]
+        [InlineData("", "Bad file format !")]
         public void LoadFileRefusesABadFile(string line, string message)
         {
             using (FrmMain form = Ui.Open())
@@ -83,9 +84,11 @@ namespace BostonXUpdater.Tests
         }
 
         [Fact]
-        public void LoadFileRefusesAMissingFile()
+        public void LoadFileRefusesAMissingFileOrOneWithoutEndRecord()
         {
             Assert.Equal(new[] { "File '/none.hex' not found" }, Ui.Run(() => Assert.Equal(0, BostonProtocol.ReadHexFile("/none.hex"))));
+            string file = Ui.HexFile(":020000040001F9");
+            Assert.Equal(new[] { "Bad file format !" }, Ui.Run(() => Assert.Equal(0, BostonProtocol.ReadHexFile(file))));
         }
 
         [Fact]
@@ -95,6 +98,8 @@ namespace BostonXUpdater.Tests
             using (FrmMain form = Ui.Open())
             {
                 Ui.Click(form, "BtnLoadFile", Ui.HexFile(Firmware));
+                // The worker must leave the window's controls to the window's thread.
+                Control.CheckForIllegalCrossThreadCalls = true;
                 Assert.Empty(Ui.Click(form, "BtnStartUpdate"));
                 Assert.True(BostonProtocol.FlashBuffer.Skip(0x10000).SequenceEqual(device.Flash.Skip(0x10000)));
                 // The reset found the image's CRC right and started the application.
