@@ -58,7 +58,7 @@ namespace ST200Updater
 
         private void FrmMain_Load(object sender, EventArgs e)
         {
-            this.Text += " - V" + Application.ProductVersion.ToString();
+            this.Text += " - V" + Application.ProductVersion;
             this.BtnLoadFile.Visible = true;
             this.LblNomeFile.Visible = true;
             // The first argument FABBRICA shows the serial, model and bootloader controls, and
@@ -113,7 +113,7 @@ namespace ST200Updater
             // found.
             if (!this.ComPort.IsOpen)
             {
-                int num = (int)MessageBox.Show("No device found", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("No device found", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return false;
             }
             else
@@ -129,7 +129,7 @@ namespace ST200Updater
                 string[] files = Directory.GetFiles(Application.StartupPath, "*.hex");
                 if (files.Length == 0)
                 {
-                    int num1 = (int)MessageBox.Show(string.Format("No suitable HEX file in {0}", (object)Application.StartupPath), "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show(string.Format("No suitable HEX file in {0}", Application.StartupPath), "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
                 }
                 if (files.Length > 1)
@@ -137,7 +137,7 @@ namespace ST200Updater
                     using (FrmScegliFile frmScegliFile = new FrmScegliFile())
                     {
                         foreach (string str in files)
-                            frmScegliFile.ListaFiles.Items.Add((object)str);
+                            frmScegliFile.ListaFiles.Items.Add(str);
                         if (frmScegliFile.ShowDialog() != DialogResult.OK)
                             return;
                         if (BostonProtocol.ReadHexFile((string)frmScegliFile.ListaFiles.SelectedItem) == 1)
@@ -149,7 +149,7 @@ namespace ST200Updater
             }
             else if (this.LblNomeFile.Text == "")
             {
-                int num = (int)MessageBox.Show("No file loaded", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("No file loaded", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
             }
             if (!this.SearchBostonPort())
@@ -184,7 +184,7 @@ namespace ST200Updater
                         break;
                     if (num == 65)
                     {
-                        int num1 = (int)MessageBox.Show("Please set instrument in programming mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        MessageBox.Show("Please set instrument in programming mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         return;
                     }
                 }
@@ -193,7 +193,7 @@ namespace ST200Updater
             }
             if (index1 >= 5)
             {
-                int num = (int)MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             else
             {
@@ -222,7 +222,7 @@ namespace ST200Updater
                                 Thread.Sleep(1200);
                             else
                             {
-                                int num = (int)MessageBox.Show("Failed to erase page", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                MessageBox.Show("Failed to erase page", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                 return;
                             }
                         }
@@ -231,7 +231,7 @@ namespace ST200Updater
                             int num1;
                             // Count the leading 0xFF bytes; a block made only of 0xFF is not sent
                             // to the page buffer.
-                            for (num1 = 0; num1 < 4096 && (int)BostonProtocol.FlashBuffer[index2 + num1] == (int)byte.MaxValue; ++num1)
+                            for (num1 = 0; num1 < 4096 && BostonProtocol.FlashBuffer[index2 + num1] == byte.MaxValue; ++num1)
                             {
                             }
                             // The buffer offset is the position inside the current page, for
@@ -242,7 +242,7 @@ namespace ST200Updater
                                     Thread.Sleep(1200);
                                 else
                                 {
-                                    int num2 = (int)MessageBox.Show("Failed to write to page buffer", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                    MessageBox.Show("Failed to write to page buffer", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                     return;
                                 }
                             }
@@ -258,7 +258,7 @@ namespace ST200Updater
                                         Thread.Sleep(1200);
                                     else
                                     {
-                                        int num2 = (int)MessageBox.Show("Failed write flash page", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                        MessageBox.Show("Failed write flash page", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                         return;
                                     }
                                 }
@@ -309,7 +309,7 @@ namespace ST200Updater
             // which are rejected here.
             if (int.TryParse(this.TxtMatricola.Text, out result))
                 return true;
-            int num = (int)MessageBox.Show("Invalid serial number!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show("Invalid serial number!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             return false;
         }
 
@@ -317,7 +317,7 @@ namespace ST200Updater
         {
             if (this.TxtModello.Text.Length > 0)
                 return true;
-            int num = (int)MessageBox.Show("Model cannot be empty!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show("Model cannot be empty!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             return false;
         }
 
@@ -328,9 +328,9 @@ namespace ST200Updater
             BostonProtocol bostonProtocol = new BostonProtocol();
             int num = bostonProtocol.SetMatricola(this.ComPort, (byte)99, this.TxtMatricola.Text, this.TxtModello.Text);
             if (num != 0)
-                num = (int)MessageBox.Show("Failed to set serial number!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Failed to set serial number!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
-                num = (int)MessageBox.Show("Serial number written successfully!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("Serial number written successfully!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             // The model is saved whether or not the device accepted it, and is offered again next
             // time in factory mode.
             BostonXUpdater.Properties.Settings.Default.Modello = this.TxtModello.Text;
@@ -346,12 +346,12 @@ namespace ST200Updater
             int num1 = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
             if (num1 < 0)
             {
-                int num2 = (int)MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 this.ComPort.Close();
             }
             else if (num1 != 65)
             {
-                int num2 = (int)MessageBox.Show("Function available only in application mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show("Function available only in application mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 this.ComPort.Close();
             }
             else
@@ -370,15 +370,15 @@ namespace ST200Updater
                     {
                         // Each pixel is two little-endian bytes in 5-6-5 layout. For example, 0x00
                         // 0xF8 gives 0xF800, which becomes red 248, green 0, blue 0.
-                        int num3 = (int)(ushort)((uint)numArray[index * 2] + (uint)numArray[index * 2 + 1] * 256U);
-                        Color color = Color.FromArgb((int)byte.MaxValue, num3 >> 11 << 3, (num3 >> 5 & 63) << 2, (num3 & 31) << 3);
+                        int num3 = numArray[index * 2] + numArray[index * 2 + 1] * 256;
+                        Color color = Color.FromArgb(byte.MaxValue, num3 >> 11 << 3, (num3 >> 5 & 63) << 2, (num3 & 31) << 3);
                         // The device line becomes the bitmap column and the pixel order is
                         // reversed vertically, so 240 lines of 320 pixels fill the 240×320 bitmap.
                         image.SetPixel(line, 319 - index, color);
                     }
                 }
-                graphics.DrawImage((Image)image, 0, 0);
-                Clipboard.SetImage((Image)image);
+                graphics.DrawImage(image, 0, 0);
+                Clipboard.SetImage(image);
                 graphics.Dispose();
                 this.ComPort.Close();
                 System.Diagnostics.Debug.Print(stopwatch.ElapsedMilliseconds.ToString());
@@ -393,9 +393,9 @@ namespace ST200Updater
             int num = bostonProtocol.SetTime(this.ComPort, (byte)99);
             this.ComPort.Close();
             if (num != 0)
-                num = (int)MessageBox.Show("Failed to set actual time!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Failed to set actual time!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
-                num = (int)MessageBox.Show("Actual time successfully set!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("Actual time successfully set!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             if (this.TxtModello.Visible)
                 BostonXUpdater.Properties.Settings.Default.Modello = this.TxtModello.Text;
             BostonXUpdater.Properties.Settings.Default.Save();
@@ -409,9 +409,9 @@ namespace ST200Updater
             int num = bostonProtocol.RestartInBootloader(this.ComPort, (byte)99);
             this.ComPort.Close();
             if (num != 0)
-                num = (int)MessageBox.Show("Failed to reboot!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Failed to reboot!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
-                num = (int)MessageBox.Show("Reboot successfully sent!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("Reboot successfully sent!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 
         protected override void Dispose(bool disposing)
@@ -423,7 +423,7 @@ namespace ST200Updater
 
         private void InitializeComponent()
         {
-            this.components = (IContainer)new Container();
+            this.components = new Container();
             ComponentResourceManager resources = new ComponentResourceManager(typeof(FrmMain));
             this.LblNomeFile = new Label();
             this.BtnStartUpdate = new Button();
@@ -479,8 +479,8 @@ namespace ST200Updater
             this.BtnLoadFile.Click += new EventHandler(this.BtnLoadFile_Click);
             this.BarraStato.Items.AddRange(new ToolStripItem[2]
             {
-        (ToolStripItem) this.StatoLabel,
-        (ToolStripItem) this.StatoProgresso
+                this.StatoLabel,
+                this.StatoProgresso
             });
             this.BarraStato.Location = new Point(0, 468);
             this.BarraStato.Name = "BarraStato";
@@ -598,20 +598,20 @@ namespace ST200Updater
             this.AutoScaleDimensions = new SizeF(9f, 20f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(650, 502);
-            this.Controls.Add((Control)this.BtnRestartInBoot);
-            this.Controls.Add((Control)this.BtnDisplay);
-            this.Controls.Add((Control)this.LblModello);
-            this.Controls.Add((Control)this.LblMatricola);
-            this.Controls.Add((Control)this.TxtModello);
-            this.Controls.Add((Control)this.BtnSetTime);
-            this.Controls.Add((Control)this.BtnMatricola);
-            this.Controls.Add((Control)this.TxtMatricola);
-            this.Controls.Add((Control)this.LblScreen);
-            this.Controls.Add((Control)this.LblInfo);
-            this.Controls.Add((Control)this.BarraStato);
-            this.Controls.Add((Control)this.LblNomeFile);
-            this.Controls.Add((Control)this.BtnStartUpdate);
-            this.Controls.Add((Control)this.BtnLoadFile);
+            this.Controls.Add(this.BtnRestartInBoot);
+            this.Controls.Add(this.BtnDisplay);
+            this.Controls.Add(this.LblModello);
+            this.Controls.Add(this.LblMatricola);
+            this.Controls.Add(this.TxtModello);
+            this.Controls.Add(this.BtnSetTime);
+            this.Controls.Add(this.BtnMatricola);
+            this.Controls.Add(this.TxtMatricola);
+            this.Controls.Add(this.LblScreen);
+            this.Controls.Add(this.LblInfo);
+            this.Controls.Add(this.BarraStato);
+            this.Controls.Add(this.LblNomeFile);
+            this.Controls.Add(this.BtnStartUpdate);
+            this.Controls.Add(this.BtnLoadFile);
             this.Font = new Font("Microsoft Sans Serif", 12f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.Icon = (Icon)resources.GetObject("$this.Icon");

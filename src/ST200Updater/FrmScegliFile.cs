@@ -54,12 +54,12 @@ namespace ST200Updater
             this.BtnAnnulla.TabIndex = 2;
             this.BtnAnnulla.Text = "Cancel";
             this.BtnAnnulla.UseVisualStyleBackColor = true;
-            this.AcceptButton = (IButtonControl)this.BtnOk;
-            this.CancelButton = (IButtonControl)this.BtnAnnulla;
+            this.AcceptButton = this.BtnOk;
+            this.CancelButton = this.BtnAnnulla;
             this.ClientSize = new Size(484, 262);
-            this.Controls.Add((Control)this.BtnAnnulla);
-            this.Controls.Add((Control)this.BtnOk);
-            this.Controls.Add((Control)this.ListaFiles);
+            this.Controls.Add(this.BtnAnnulla);
+            this.Controls.Add(this.BtnOk);
+            this.Controls.Add(this.ListaFiles);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
