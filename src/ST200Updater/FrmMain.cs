@@ -136,8 +136,8 @@ namespace ST200Updater
                 {
                     using (FrmScegliFile frmScegliFile = new FrmScegliFile())
                     {
-                        foreach (string str in files)
-                            frmScegliFile.ListaFiles.Items.Add(str);
+                        foreach (string file in files)
+                            frmScegliFile.ListaFiles.Items.Add(file);
                         if (frmScegliFile.ShowDialog() != DialogResult.OK)
                             return;
                         if (BostonProtocol.ReadHexFile((string)frmScegliFile.ListaFiles.SelectedItem) == 1)
@@ -171,18 +171,18 @@ namespace ST200Updater
         {
             BostonProtocol bostonProtocol = new BostonProtocol();
             BackgroundWorker backgroundWorker = sender as BackgroundWorker;
-            int index1;
+            int attempt;
             // Up to five queries. Only 80 lets the download go on and 65 aborts it. A negative
             // reply waits one second; any other value retries at once.
-            for (index1 = 0; index1 < 5; ++index1)
+            for (attempt = 0; attempt < 5; ++attempt)
             {
                 this.Invoke((MethodInvoker)(() => this.StatoLabel.Text = "Asking run mode..."));
-                int num = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
-                if (num >= 0)
+                int runMode = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
+                if (runMode >= 0)
                 {
-                    if (num == 80)
+                    if (runMode == 80)
                         break;
-                    if (num == 65)
+                    if (runMode == 65)
                     {
                         MessageBox.Show("Please set instrument in programming mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         return;
@@ -191,7 +191,7 @@ namespace ST200Updater
                 else
                     Thread.Sleep(1000);
             }
-            if (index1 >= 5)
+            if (attempt >= 5)
             {
                 MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
@@ -203,22 +203,22 @@ namespace ST200Updater
                 // 32768-byte flash pages, so nothing below 65536 is ever sent. The Maximum set
                 // before the worker starts must stay equal to the loop end, because progress is
                 // reported as a raw address.
-                for (int index2 = 65536; index2 < 2097152; index2 += 4096)
+                for (int address = 65536; address < 2097152; address += 4096)
                 {
-                    backgroundWorker.ReportProgress(index2);
+                    backgroundWorker.ReportProgress(address);
                     if (backgroundWorker.CancellationPending)
                         return;
-                    int index = 0;
+                    int retry = 0;
                     // Each block gets five attempts with 1.2 s between them, and each attempt
                     // resumes from the erase step. The fifth failure stops the whole download
                     // without a reset.
-                    while (index < 5)
+                    while (retry < 5)
                     {
                         // Erase happens only on the first block of a page. A retry on a later
                         // block does not erase again; a retry on the first block does.
-                        if ((index2 & 32767) == 0 && bostonProtocol.DGEraseFlashPage(this.ComPort, (byte)99, (uint)index2) != 0)
+                        if ((address & 32767) == 0 && bostonProtocol.DGEraseFlashPage(this.ComPort, (byte)99, (uint)address) != 0)
                         {
-                            if (index < 4)
+                            if (retry < 4)
                                 Thread.Sleep(1200);
                             else
                             {
@@ -228,17 +228,17 @@ namespace ST200Updater
                         }
                         else
                         {
-                            int num1;
+                            int blankBytes;
                             // Count the leading 0xFF bytes; a block made only of 0xFF is not sent
                             // to the page buffer.
-                            for (num1 = 0; num1 < 4096 && BostonProtocol.FlashBuffer[index2 + num1] == byte.MaxValue; ++num1)
+                            for (blankBytes = 0; blankBytes < 4096 && BostonProtocol.FlashBuffer[address + blankBytes] == byte.MaxValue; ++blankBytes)
                             {
                             }
                             // The buffer offset is the position inside the current page, for
                             // example 94208 & 32767 = 28672.
-                            if (num1 < 4096 && bostonProtocol.DGWriteBlockBuffer(this.ComPort, (byte)99, (uint)(index2 & 32767), BostonProtocol.FlashBuffer, index2, 4096) != 0)
+                            if (blankBytes < 4096 && bostonProtocol.DGWriteBlockBuffer(this.ComPort, (byte)99, (uint)(address & 32767), BostonProtocol.FlashBuffer, address, 4096) != 0)
                             {
-                                if (index < 4)
+                                if (retry < 4)
                                     Thread.Sleep(1200);
                                 else
                                 {
@@ -252,9 +252,9 @@ namespace ST200Updater
                                 // 98303, whose low 15 bits are all set, so the buffer is written
                                 // to page 94208 & 0xFFFF8000 = 65536. This runs even when every
                                 // block of the page was skipped.
-                                if ((index2 + 4095 & 32767) == 32767 && bostonProtocol.DGWriteBufferToFlash(this.ComPort, (byte)99, (uint)(index2 & 4294934528L)) != 0)
+                                if ((address + 4095 & 32767) == 32767 && bostonProtocol.DGWriteBufferToFlash(this.ComPort, (byte)99, (uint)(address & 4294934528L)) != 0)
                                 {
-                                    if (index < 4)
+                                    if (retry < 4)
                                         Thread.Sleep(1200);
                                     else
                                     {
@@ -266,7 +266,7 @@ namespace ST200Updater
                                     break;
                             }
                         }
-                        ++index;
+                        ++retry;
                     }
                 }
                 // Reset is sent only after every block succeeded.
@@ -326,8 +326,8 @@ namespace ST200Updater
             if (!this.CheckMatricola() || !this.CheckModello() || !this.SearchBostonPort())
                 return;
             BostonProtocol bostonProtocol = new BostonProtocol();
-            int num = bostonProtocol.SetMatricola(this.ComPort, (byte)99, this.TxtMatricola.Text, this.TxtModello.Text);
-            if (num != 0)
+            int result = bostonProtocol.SetMatricola(this.ComPort, (byte)99, this.TxtMatricola.Text, this.TxtModello.Text);
+            if (result != 0)
                 MessageBox.Show("Failed to set serial number!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
                 MessageBox.Show("Serial number written successfully!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -343,13 +343,13 @@ namespace ST200Updater
             if (!this.SearchBostonPort())
                 return;
             BostonProtocol bostonProtocol = new BostonProtocol();
-            int num1 = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
-            if (num1 < 0)
+            int runMode = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
+            if (runMode < 0)
             {
                 MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 this.ComPort.Close();
             }
-            else if (num1 != 65)
+            else if (runMode != 65)
             {
                 MessageBox.Show("Function available only in application mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 this.ComPort.Close();
@@ -357,24 +357,24 @@ namespace ST200Updater
             else
             {
                 Graphics graphics = this.LblScreen.CreateGraphics();
-                byte[] numArray = new byte[640];
+                byte[] lineData = new byte[640];
                 Bitmap image = new Bitmap(240, 320, graphics);
                 System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 for (int line = 0; line < 240; ++line)
                 {
                     // A failed line stops the capture, and the partial image is still drawn and
                     // copied.
-                    if (bostonProtocol.AskDisplayLine(this.ComPort, (byte)1, line, numArray) != 0)
+                    if (bostonProtocol.AskDisplayLine(this.ComPort, (byte)1, line, lineData) != 0)
                         break;
-                    for (int index = 0; index < 320; ++index)
+                    for (int pixel = 0; pixel < 320; ++pixel)
                     {
                         // Each pixel is two little-endian bytes in 5-6-5 layout. For example, 0x00
                         // 0xF8 gives 0xF800, which becomes red 248, green 0, blue 0.
-                        int num3 = numArray[index * 2] + numArray[index * 2 + 1] * 256;
-                        Color color = Color.FromArgb(byte.MaxValue, num3 >> 11 << 3, (num3 >> 5 & 63) << 2, (num3 & 31) << 3);
+                        int rgb565 = lineData[pixel * 2] + lineData[pixel * 2 + 1] * 256;
+                        Color color = Color.FromArgb(byte.MaxValue, rgb565 >> 11 << 3, (rgb565 >> 5 & 63) << 2, (rgb565 & 31) << 3);
                         // The device line becomes the bitmap column and the pixel order is
                         // reversed vertically, so 240 lines of 320 pixels fill the 240×320 bitmap.
-                        image.SetPixel(line, 319 - index, color);
+                        image.SetPixel(line, 319 - pixel, color);
                     }
                 }
                 graphics.DrawImage(image, 0, 0);
@@ -390,9 +390,9 @@ namespace ST200Updater
             if (!this.SearchBostonPort())
                 return;
             BostonProtocol bostonProtocol = new BostonProtocol();
-            int num = bostonProtocol.SetTime(this.ComPort, (byte)99);
+            int result = bostonProtocol.SetTime(this.ComPort, (byte)99);
             this.ComPort.Close();
-            if (num != 0)
+            if (result != 0)
                 MessageBox.Show("Failed to set actual time!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
                 MessageBox.Show("Actual time successfully set!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -406,9 +406,9 @@ namespace ST200Updater
             if (!this.SearchBostonPort())
                 return;
             BostonProtocol bostonProtocol = new BostonProtocol();
-            int num = bostonProtocol.RestartInBootloader(this.ComPort, (byte)99);
+            int result = bostonProtocol.RestartInBootloader(this.ComPort, (byte)99);
             this.ComPort.Close();
-            if (num != 0)
+            if (result != 0)
                 MessageBox.Show("Failed to reboot!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
                 MessageBox.Show("Reboot successfully sent!", "Attention", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
