@@ -300,10 +300,10 @@ namespace OBDAVIO
 				if ((i = ReadCom(port)) < 0) {
 					return -3;
 				}
-				if (i == 4) {
+				if (i == EOT) {
 					len = 1;
-					buf[0] = 0x04;
-					return 0x04;
+					buf[0] = EOT;
+					return EOT;
 				}
 				if ( i == 0xFF ) break;
 			}

@@ -162,7 +162,7 @@ namespace ST200Updater
             this.TxtMatricola.Enabled = false;
             this.TxtModello.Enabled = false;
             this.StatoProgresso.Visible = true;
-            this.StatoProgresso.Maximum = 2097152;
+            this.StatoProgresso.Maximum = BostonProtocol.FLASHSIZE;
             this.StatoLabel.Text = "Downloading...";
             this.Worker.RunWorkerAsync();
         }
@@ -172,17 +172,17 @@ namespace ST200Updater
             BostonProtocol bostonProtocol = new BostonProtocol();
             BackgroundWorker backgroundWorker = sender as BackgroundWorker;
             int attempt;
-            // Up to five queries. Only 80 lets the download go on and 65 aborts it. A negative
-            // reply waits one second; any other value retries at once.
+            // Up to five queries. Only program mode lets the download go on and application
+            // mode aborts it. A negative reply waits one second; any other value retries at once.
             for (attempt = 0; attempt < 5; ++attempt)
             {
                 this.Invoke((MethodInvoker)(() => this.StatoLabel.Text = "Asking run mode..."));
                 int runMode = bostonProtocol.DGAskRunMode(this.ComPort, (byte)99);
                 if (runMode >= 0)
                 {
-                    if (runMode == 80)
+                    if (runMode == BostonProtocol.DG_MODE_PROGRAM)
                         break;
-                    if (runMode == 65)
+                    if (runMode == BostonProtocol.DG_MODE_APPLICATION)
                     {
                         MessageBox.Show("Please set instrument in programming mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         return;
@@ -203,7 +203,7 @@ namespace ST200Updater
                 // 32768-byte flash pages, so nothing below 65536 is ever sent. The Maximum set
                 // before the worker starts must stay equal to the loop end, because progress is
                 // reported as a raw address.
-                for (int address = 65536; address < 2097152; address += 4096)
+                for (int address = BostonProtocol.FLASHSTART; address < BostonProtocol.FLASHSIZE; address += 4096)
                 {
                     backgroundWorker.ReportProgress(address);
                     if (backgroundWorker.CancellationPending)
@@ -252,7 +252,7 @@ namespace ST200Updater
                                 // 98303, whose low 15 bits are all set, so the buffer is written
                                 // to page 94208 & 0xFFFF8000 = 65536. This runs even when every
                                 // block of the page was skipped.
-                                if ((address + 4095 & 32767) == 32767 && bostonProtocol.DGWriteBufferToFlash(this.ComPort, (byte)99, (uint)(address & 4294934528L)) != 0)
+                                if ((address + 4095 & 32767) == 32767 && bostonProtocol.DGWriteBufferToFlash(this.ComPort, (byte)99, (uint)(address & 0xFFFF8000)) != 0)
                                 {
                                     if (retry < 4)
                                         Thread.Sleep(1200);
@@ -349,7 +349,7 @@ namespace ST200Updater
                 MessageBox.Show("Failed to ask run mode.", "CRITICAL", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 this.ComPort.Close();
             }
-            else if (runMode != 65)
+            else if (runMode != BostonProtocol.DG_MODE_APPLICATION)
             {
                 MessageBox.Show("Function available only in application mode.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 this.ComPort.Close();
