@@ -60,7 +60,7 @@ namespace OBDAVIO
 			bool done = false;
 
 			System.IO.StreamReader file;
-			string línea;
+			string linea;
 			int i, j;
 			int NBytesApp = 0, LinesCount = 0, sz;
 			uint Address, SbA = 0;
@@ -89,12 +89,12 @@ namespace OBDAVIO
 			{
 				// The end of the stream before an end record reads as an empty line, which the
 				// format check below refuses.
-				línea = file.ReadLine() ?? "";
-                while (línea.Length > 0 && (línea[línea.Length-1] == '\n' || línea[línea.Length-1] == '\r'))
-                    línea = línea.Substring(0, línea.Length - 1);
+				linea = file.ReadLine() ?? "";
+                while (linea.Length > 0 && (linea[linea.Length-1] == '\n' || linea[linea.Length-1] == '\r'))
+                    linea = linea.Substring(0, linea.Length - 1);
 				LinesCount ++;
 
-                if (línea.Length < 11 || línea[0] != ':') {
+                if (linea.Length < 11 || linea[0] != ':') {
 					MessageBox.Show("Bad file format !", "CRITICAL", 
 						System.Windows.Forms.MessageBoxButtons.OK, 
 						System.Windows.Forms.MessageBoxIcon.Error); 
@@ -103,26 +103,26 @@ namespace OBDAVIO
 				}
 
 				// checksum
-				j = línea.Length - 3;
+				j = linea.Length - 3;
 				i = 1;
 				ChkS = 0;
 				while (i < j) {
-					ChkS += Hex2Byte(línea.Substring(i,2));
+					ChkS += Hex2Byte(linea.Substring(i,2));
 					i += 2;
 				}
 				// Two's complement of the byte sum: the sum of all record bytes plus this value
 				// must be 0 mod 256. Example: bytes 0x10+0x00+0x00+0x00 = 0x10 give 0xF0.
 				ChkS = (byte) (~ChkS + 1);
-				if (ChkS != Hex2Byte(línea.Substring(i,2))) { 
+				if (ChkS != Hex2Byte(linea.Substring(i,2))) { 
 					MessageBox.Show("Bad checksum at line " + LinesCount, "CRITICAL", 
 						System.Windows.Forms.MessageBoxButtons.OK, 
 						System.Windows.Forms.MessageBoxIcon.Error); 
 					file.Close();
 					return 0;
 				}
-				sz = Hex2Byte(línea.Substring(1,2));
-				Address = Hex2Word(línea.Substring(3,4));
-				Record = Hex2Byte(línea.Substring(7,2));
+				sz = Hex2Byte(linea.Substring(1,2));
+				Address = Hex2Word(linea.Substring(3,4));
+				Record = Hex2Byte(linea.Substring(7,2));
 				switch (Record) {
 					case 0x00 :
 						if (sz == 0) {
@@ -134,7 +134,7 @@ namespace OBDAVIO
 						// still counted in NBytesApp.
 						if ((Address + SbA + sz) < FLASHSIZE)
 							for (i = 0; i < sz; i++) 
-								FlashBuffer[Address + SbA + i] = Hex2Byte(línea.Substring(9 + i * 2,2));
+								FlashBuffer[Address + SbA + i] = Hex2Byte(linea.Substring(9 + i * 2,2));
 						NBytesApp += sz;
 						break;
 					case 0x01 :
@@ -142,11 +142,11 @@ namespace OBDAVIO
 						break;
 					// Segment base is the 16-bit value times 16, so 0x1000 gives 0x10000; it stays
 					// in force until the next type 02 or 04 record.
-					case 0x02 : SbA = (uint)(Hex2Word(línea.Substring(9,4)) << 4); break; // REC_START_SEGMENT
+					case 0x02 : SbA = (uint)(Hex2Word(linea.Substring(9,4)) << 4); break; // REC_START_SEGMENT
 					case 0x03 : break; 
 					// Linear base is the upper 16 address bits, so 0x0001 gives 0x10000; it
 					// replaces any segment base.
-					case 0x04 : SbA = (uint)(Hex2Word(línea.Substring(9,4)) << 16); break; // REC_START_LINEAR	
+					case 0x04 : SbA = (uint)(Hex2Word(linea.Substring(9,4)) << 16); break; // REC_START_LINEAR	
 					case 0x05 : break;
 					default : 
 						MessageBox.Show("Unrecognized record type !!!", "CRITICAL", 
