@@ -179,12 +179,12 @@ namespace OBDAVIO
 				if ( ( crc & 0x8000 ) != 0 ) {
 					crc = (ushort) (crc << 1);
 					if ( dbit != 0 )
-						crc = (ushort) (crc | (ushort) 0x0001);
-					crc = (ushort) (crc ^ (ushort) CRC_POLYNOME);
+						crc = (ushort) (crc | 0x0001);
+					crc = (ushort) (crc ^ CRC_POLYNOME);
 				} else {
 					crc = (ushort) ( crc << 1 );
 					if ( dbit != 0 )
-						crc = (ushort) (crc | (ushort) 0x0001);
+						crc = (ushort) (crc | 0x0001);
 				}
 			}
 			return crc;
